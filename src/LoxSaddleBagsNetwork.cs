@@ -4,60 +4,6 @@ using UnityEngine;
 namespace LoxSaddleBags
 {
     /// <summary>
-    /// Replaces the vanilla saddle drop so a beast wearing one of this mod's saddles drops that
-    /// item instead of the stock saddle.
-    /// </summary>
-    [HarmonyPatch(typeof(Tameable), "SpawnSaddle")]
-    public static class SpawnSaddlePatch
-    {
-        /// <summary>
-        /// Returning true lets the vanilla drop run; false skips it after the mod's saddle has been
-        /// spawned.
-        /// </summary>
-        static bool Prefix(Tameable __instance, Vector3 flyDirection)
-        {
-            Debug.Log("SPAWN SADDLE PATCH");
-            ZNetView netView = __instance.GetComponent<ZNetView>();
-            if (netView == null || !netView.IsValid()) return true;
-            bool storedSaddle = netView.GetZDO().GetBool("LoxSaddleBags", false);
-            bool storedBellSaddle = netView.GetZDO().GetBool("LoxBellSaddle", false);
-            bool storedEnchantedSaddle = netView.GetZDO().GetBool("EnchantedLoxSaddleBags", false);
-            // Runs before the early return so the enchanted state is refreshed even when no mod
-            // saddle is stored.
-            Plugin.UpdateEnchantedState(__instance, startup: false);
-            // The enchanted flag alone never triggers a drop; it only picks the prefab when the
-            // plain saddle flag is also set.
-            if (!storedSaddle && !storedBellSaddle) return true;
-            // The bell saddle wins over both others, and the enchanted flag wins over the plain
-            // saddle bags.
-            string prefabName = storedBellSaddle ? "LoxBellSaddle" : storedEnchantedSaddle ? "EnchantedLoxSaddleBags" : "LoxSaddleBags";
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
-            if (prefab == null) return true;
-            Rigidbody body = UnityEngine.Object.Instantiate(prefab, __instance.transform.TransformPoint(__instance.m_dropSaddleOffset), Quaternion.identity).GetComponent<Rigidbody>();
-            if (body)
-            {
-                Vector3 direction = Vector3.up;
-                // A near-zero direction would normalize badly, so below 0.1 the saddle is only
-                // thrown straight up.
-                if (flyDirection.magnitude > 0.1f)
-                {
-                    // The horizontal push is flattened to unit length and added to up, so the
-                    // launch is up plus sideways rather than wherever the hit pointed.
-                    flyDirection.y = 0f;
-                    flyDirection.Normalize();
-                    direction += flyDirection;
-                }
-                body.AddForce(direction * __instance.m_dropItemVel, ForceMode.VelocityChange);
-            }
-            // All three flags are cleared so a second removal cannot drop another copy.
-            netView.GetZDO().Set("LoxSaddleBags", false);
-            netView.GetZDO().Set("LoxBellSaddle", false);
-            netView.GetZDO().Set("EnchantedLoxSaddleBags", false);
-            return false;
-        }
-    }
-
-    /// <summary>
     /// Per-frame check that hides the local player from enemy targeting while they ride an
     /// enchanted beast, and puts back the earlier value afterwards.
     /// </summary>

@@ -46,7 +46,6 @@ public static class LoxTeleportNetwork
             return;
         }
 
-        long playerId = player.GetPlayerID();
         // The target is 4 units ahead of the player, lifted to 0.5 above solid ground when the
         // zone system is present.
         Vector3 destination = player.transform.position + player.transform.forward * 4f;
@@ -55,6 +54,17 @@ public static class LoxTeleportNetwork
             destination.y = ZoneSystem.instance.GetSolidHeight(destination) + 0.5f;
         }
 
+        RequestSummon(player, destination);
+    }
+
+    public static void RequestSummon(Player player, Vector3 destination)
+    {
+        if (player == null || ZRoutedRpc.instance == null)
+        {
+            return;
+        }
+
+        long playerId = player.GetPlayerID();
         float yaw = player.transform.eulerAngles.y;
 
         ZPackage package = new ZPackage();

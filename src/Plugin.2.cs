@@ -2608,6 +2608,7 @@ namespace LoxSaddleBags
 			CreateLoxBellBanners();
 			CreateLoxFlute();
 			CreateLoxTeleportStaff();
+			LoxTeleportBomb.Register();
 			CreateLoxBellSaddle();
 
 			Debug.Log("ADD ITEMS FINISHED");

@@ -66,7 +66,7 @@ namespace UnityEngine
                 bool engine = t.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsNotSerialized || (!engine && !field.IsPublic && field.GetCustomAttribute<SerializeField>() == null))
+                    if (field.IsDefined(typeof(NonSerializedAttribute)) || (!engine && !field.IsPublic && field.GetCustomAttribute<SerializeField>() == null))
                         continue;
                     if (TryCopy(field.GetValue(from), map, out object value))
                         field.SetValue(to, value);
@@ -106,7 +106,7 @@ namespace UnityEngine
                 copy = result;
                 return true;
             }
-            if (!type.IsSerializable || type.Assembly == typeof(object).Assembly)
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || type.Assembly == typeof(object).Assembly)
                 return false;
             copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(type, true)

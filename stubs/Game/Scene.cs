@@ -195,7 +195,7 @@ public static class GameScene
 
     private static GameObject PlayerPrefab()
     {
-        GameObject go = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(ZSyncAnimation), typeof(VisEquipment), typeof(Player));
+        GameObject go = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ZSyncAnimation), typeof(VisEquipment), typeof(Player));
         Player player = go.GetComponent<Player>();
         player.m_name = "Player";
         player.m_faction = Character.Faction.Players;

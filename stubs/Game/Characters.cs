@@ -395,7 +395,7 @@ public class MonsterAI : BaseAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDamaged(float damage, Character attacker)
     {
-        if (attacker == null || !IsEnemy(m_character, attacker))
+        if (attacker == null)
             return;
         m_targetCreature = attacker;
         SetAlerted(true);

@@ -1,4 +1,3 @@
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -6,16 +5,7 @@ namespace LoxSaddleBags.Tests
 {
     public class BellSaddleTests : WorldTest
     {
-        private static Tameable BelledLox(Vector3 position)
-        {
-            Tameable lox = Lox(position);
-            Assert.True(lox.UseItem(LocalPlayer, Give("LoxBellSaddle")));
-            return lox;
-        }
-
         private static Mesh MeshOf(GameObject go) => go.GetComponent<MeshFilter>().sharedMesh;
-
-        private static string Text(string token) => LocalizationManager.Instance.TryTranslate(token);
 
         [Fact]
         public void TheBellSaddleReplacesTheBagFlagsAndShowsTheBellModel()
@@ -47,10 +37,10 @@ namespace LoxSaddleBags.Tests
 
             Tameable seeker = Spawn("Seeker", new Vector3(20f, 0f, 0f)).AddComponent<Tameable>();
             Assert.False(seeker.UseItem(LocalPlayer, bell));
-            Assert.Equal(Text("$loxsaddle_msg_saddle_only_lox"), Message);
+            Assert.Equal(T("$loxsaddle_msg_saddle_only_lox"), Message);
 
             Assert.False(Lox(new Vector3(-20f, 0f, 0f), tamed: false).UseItem(LocalPlayer, bell));
-            Assert.Equal(Text("$loxsaddle_msg_lox_must_be_tamed"), Message);
+            Assert.Equal(T("$loxsaddle_msg_lox_must_be_tamed"), Message);
 
             Assert.True(saddled.UseItem(LocalPlayer, bell));
             Assert.EndsWith("$hud_saddle_already", Message);
@@ -61,10 +51,10 @@ namespace LoxSaddleBags.Tests
         [Fact]
         public void TamedLoxesWithin38MetresFollowRingSlotsRoundTheBelledOne()
         {
-            Tameable bell = BelledLox(new Vector3(0f, 0f, 100f));
+            Tameable bell = SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, 100f));
             MonsterAI near = Lox(new Vector3(20f, 0f, 100f)).GetComponent<MonsterAI>();
             MonsterAI far = Lox(new Vector3(45f, 0f, 100f)).GetComponent<MonsterAI>();
-            MonsterAI otherBell = BelledLox(new Vector3(-25f, 0f, 100f)).GetComponent<MonsterAI>();
+            MonsterAI otherBell = SaddledLox("LoxBellSaddle", new Vector3(-25f, 0f, 100f)).GetComponent<MonsterAI>();
             Frames();
 
             GameObject slot = near.GetFollowTarget();
@@ -77,14 +67,14 @@ namespace LoxSaddleBags.Tests
         [Fact]
         public void AHerdLoxRefusesCommandsWhileAFreeOneFollowsThePlayer()
         {
-            BelledLox(new Vector3(0f, 0f, 100f));
+            SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, 100f));
             Tameable near = Lox(new Vector3(20f, 0f, 100f));
             Tameable far = Lox(new Vector3(45f, 0f, 100f));
             Frames();
             GameObject slot = near.GetComponent<MonsterAI>().GetFollowTarget();
 
             Assert.True(near.Interact(LocalPlayer, false, false));
-            Assert.Equal(Text("$loxsaddle_msg_following_herd"), Message);
+            Assert.Equal(T("$loxsaddle_msg_following_herd"), Message);
             Assert.Equal(slot, near.GetComponent<MonsterAI>().GetFollowTarget());
 
             Assert.True(far.Interact(LocalPlayer, false, false));
@@ -94,8 +84,8 @@ namespace LoxSaddleBags.Tests
         [Fact]
         public void AMovingBelledLoxChimesAndAStandingOneDoesNot()
         {
-            Tameable moving = BelledLox(new Vector3(0f, 0f, 100f));
-            Tameable standing = BelledLox(new Vector3(0f, 0f, -100f));
+            Tameable moving = SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, 100f));
+            Tameable standing = SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, -100f));
             moving.GetComponent<Rigidbody>().velocity = new Vector3(2f, 0f, 0f);
 
             Frames(30);
@@ -107,7 +97,7 @@ namespace LoxSaddleBags.Tests
         [Fact]
         public void ASeekerCannotHarmOrBeAnEnemyOfLoxesWithin30MetresOfTheBell()
         {
-            Character bell = BelledLox(new Vector3(0f, 0f, 100f)).GetComponent<Character>();
+            Character bell = SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, 100f)).GetComponent<Character>();
             Character near = Lox(new Vector3(0f, 0f, 125f)).GetComponent<Character>();
             Character far = Lox(new Vector3(0f, 0f, 135f)).GetComponent<Character>();
             Character seeker = Spawn("Seeker", new Vector3(10f, 0f, 100f)).GetComponent<Character>();

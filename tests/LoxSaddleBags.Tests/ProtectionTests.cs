@@ -1,4 +1,3 @@
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -24,7 +23,7 @@ namespace LoxSaddleBags.Tests
         [Fact]
         public void AnEnchantedLoxTakesNoHitsFindsNoEnemyAndIgnoresAttackers()
         {
-            Character lox = EnchantedLox(Lox(new Vector3(10f, 0f, 0f))).GetComponent<Character>();
+            Character lox = SaddledLox("EnchantedLoxSaddleBags", new Vector3(10f, 0f, 0f)).GetComponent<Character>();
             Character goblin = Spawned("Goblin", new Vector3(20f, 0f, 0f));
             MonsterAI ai = lox.GetComponent<MonsterAI>();
 
@@ -90,7 +89,7 @@ namespace LoxSaddleBags.Tests
             LocalPlayer.UseItem(LocalPlayer.GetInventory(), treat, true);
 
             Assert.Equal(1, LocalPlayer.GetInventory().CountItems(treat.m_shared.m_name));
-            Assert.Equal(LocalizationManager.Instance.TryTranslate("$loxsaddle_msg_treat_only_lox"), Message);
+            Assert.Equal(T("$loxsaddle_msg_treat_only_lox"), Message);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Linq;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -9,13 +8,6 @@ namespace LoxSaddleBags.Tests
 {
     public class SaddleBagTests : WorldTest
     {
-        private static Tameable SaddledLox(string bags, Vector3 position)
-        {
-            Tameable lox = Lox(position);
-            Assert.True(lox.UseItem(LocalPlayer, Give(bags)));
-            return lox;
-        }
-
         private static ItemDrop[] Drops(string prefab) =>
             ItemDrop.s_instances.Where(d => d.m_itemData.m_dropPrefab.name == prefab).ToArray();
 
@@ -64,7 +56,7 @@ namespace LoxSaddleBags.Tests
             Tameable lox = SaddledLox("LoxSaddleBags", new Vector3(0f, 0f, 2f));
             Frames();
             Assert.Equal(lox.gameObject, LocalPlayer.GetHoverObject());
-            Assert.Contains(LocalizationManager.Instance.TryTranslate("$loxsaddle_hover_open_bags"), lox.GetHoverText());
+            Assert.Contains(T("$loxsaddle_hover_open_bags"), lox.GetHoverText());
 
             Engine.PressKey(KeyCode.Z);
             Frames();
@@ -96,7 +88,7 @@ namespace LoxSaddleBags.Tests
 
             lox.m_saddle.Interact(LocalPlayer, false, true);
             Assert.True(lox.HaveSaddle());
-            Assert.Equal(LocalizationManager.Instance.TryTranslate("$loxsaddle_msg_empty_bags_first"), Message);
+            Assert.Equal(T("$loxsaddle_msg_empty_bags_first"), Message);
 
             lox.GetComponent<Container>().GetInventory().RemoveAll();
             Zdo(lox).Set("LoxTrinketSlot2", "LoxTrinketUlvItem");

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using Jotunn.Managers;
 using Xunit;
 
 namespace LoxSaddleBags.Tests
@@ -42,14 +41,14 @@ namespace LoxSaddleBags.Tests
             Assert.Equal(13, items.Count(name => ObjectDB.instance.GetRecipe(Item(name)) != null));
 
             Assert.Equal("$loxsaddle_item_bags_name", bags.m_shared.m_name);
-            Assert.Equal("Lox saddle bags", LocalizationManager.Instance.TryTranslate(bags.m_shared.m_name));
-            Assert.Equal("Ocean lox trinket", LocalizationManager.Instance.TryTranslate(Item("LoxTrinketOceanItem").m_shared.m_name));
+            Assert.Equal("Lox saddle bags", T(bags.m_shared.m_name));
+            Assert.Equal("Ocean lox trinket", T(Item("LoxTrinketOceanItem").m_shared.m_name));
 
             Assert.NotNull(ZNetScene.instance.GetPrefab("LoxTeleportBomb_Projectile"));
             PieceTable hammer = Item("Hammer").m_shared.m_buildPieces;
             string[] banners = hammer.m_pieces.Select(p => p.name).Where(n => n.StartsWith("piece_loxbellbanner")).ToArray();
             Assert.Equal(new[] { "piece_loxbellbanner01", "piece_loxbellbanner02", "piece_loxbellbanner03" }, banners);
-            Assert.Equal("Lox bell banner I", LocalizationManager.Instance.TryTranslate(hammer.m_pieces.Find(p => p.name == banners[0]).GetComponent<Piece>().m_name));
+            Assert.Equal("Lox bell banner I", T(hammer.m_pieces.Find(p => p.name == banners[0]).GetComponent<Piece>().m_name));
         }
     }
 }

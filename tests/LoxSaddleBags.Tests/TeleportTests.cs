@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -14,8 +13,7 @@ namespace LoxSaddleBags.Tests
 
         private static Tameable BondedLox(Vector3 position, long crafter = 0L)
         {
-            Tameable lox = Lox(position);
-            Assert.True(lox.UseItem(LocalPlayer, Give("EnchantedLoxSaddleBags")));
+            Tameable lox = SaddledLox("EnchantedLoxSaddleBags", position);
             Zdo(lox).Set("LoxTrinketSlot1", "LoxTrinketTeleportItem");
             Zdo(lox).Set("LoxTrinketCrafterID1", crafter == 0L ? LocalPlayer.GetPlayerID() : crafter);
             return lox;
@@ -33,7 +31,7 @@ namespace LoxSaddleBags.Tests
             MessageHud.instance.m_messageCenterText.text = "";
             Attack("LoxTeleportStaff");
             Frames(3);
-            Assert.Equal(LocalizationManager.Instance.TryTranslate(token), Message);
+            Assert.Equal(T(token), Message);
             Assert.Equal(before, loxes.Select(l => l.transform.position).ToArray());
         }
 
@@ -48,7 +46,7 @@ namespace LoxSaddleBags.Tests
 
             Assert.Equal(new Vector3(0f, 0.5f, 4f), lox.transform.position);
             Assert.Equal(new Vector3(0f, 0.5f, 4f), Zdo(lox).GetPosition());
-            Assert.Equal(LocalizationManager.Instance.TryTranslate("$loxsaddle_msg_teleport_success"), Message);
+            Assert.Equal(T("$loxsaddle_msg_teleport_success"), Message);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -8,15 +7,6 @@ namespace LoxSaddleBags.Tests
     {
         /// <summary>Lets the flute's visual and highlight routines of an earlier test run out.</summary>
         public TetherFluteTests() => Frames(80);
-
-        private static string T(string token) => LocalizationManager.Instance.TryTranslate(token);
-
-        private static Tameable EnchantedLox(Vector3 position)
-        {
-            Tameable lox = Lox(position);
-            Assert.True(lox.UseItem(LocalPlayer, Give("EnchantedLoxSaddleBags")));
-            return lox;
-        }
 
         private static void Play(ItemDrop.ItemData flute) => LocalPlayer.UseItem(LocalPlayer.GetInventory(), flute, false);
 
@@ -111,8 +101,8 @@ namespace LoxSaddleBags.Tests
         public void TheFluteCallsEnchantedLoxesWithin100MetresAndASecondUseStopsThem()
         {
             ItemDrop.ItemData flute = Give("LoxFlute");
-            Tameable near = EnchantedLox(new Vector3(10f, 0f, 0f));
-            Tameable far = EnchantedLox(new Vector3(0f, 0f, -99f));
+            Tameable near = SaddledLox("EnchantedLoxSaddleBags", new Vector3(10f, 0f, 0f));
+            Tameable far = SaddledLox("EnchantedLoxSaddleBags", new Vector3(0f, 0f, -99f));
             ZSyncAnimation anim = LocalPlayer.GetComponent<ZSyncAnimation>();
             int triggers = anim.m_triggers.Count;
             int clips = LocalPlayer.GetComponent<AudioSource>()?.playedClips.Count ?? 0;
@@ -147,7 +137,7 @@ namespace LoxSaddleBags.Tests
         public void TheFluteIsHeardOnlyByLivingEnchantedLoxesInRange()
         {
             ItemDrop.ItemData flute = Give("LoxFlute");
-            Tameable outside = EnchantedLox(new Vector3(101f, 0f, 0f));
+            Tameable outside = SaddledLox("EnchantedLoxSaddleBags", new Vector3(101f, 0f, 0f));
             Tameable plain = Lox(new Vector3(5f, 0f, 0f));
             Assert.True(plain.UseItem(LocalPlayer, Give("LoxSaddleBags")));
             // Enchanted in its ZDO alone, without the bags' protection, so a hit can kill it; the
@@ -161,7 +151,7 @@ namespace LoxSaddleBags.Tests
             Assert.Null(Follow(outside));
             Assert.Null(Follow(plain));
 
-            Tameable heard = EnchantedLox(new Vector3(0f, 0f, -20f));
+            Tameable heard = SaddledLox("EnchantedLoxSaddleBags", new Vector3(0f, 0f, -20f));
             Play(flute);
             Assert.Equal(T("$loxsaddle_msg_lox_coming"), Message);
             Assert.Equal(LocalPlayer.gameObject, Follow(heard));

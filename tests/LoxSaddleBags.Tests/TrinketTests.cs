@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -10,13 +9,6 @@ namespace LoxSaddleBags.Tests
 {
     public class TrinketTests : WorldTest
     {
-        private static Tameable SaddledLox(string bags, Vector3 position)
-        {
-            Tameable lox = Lox(position);
-            Assert.True(lox.UseItem(LocalPlayer, Give(bags)));
-            return lox;
-        }
-
         private static Tameable OpenEnchantedLox()
         {
             Tameable lox = SaddledLox("EnchantedLoxSaddleBags", new Vector3(10f, 0f, 0f));
@@ -25,8 +17,6 @@ namespace LoxSaddleBags.Tests
         }
 
         private static RectTransform Panel => (RectTransform)InventoryGui.instance.transform.Find("root/LoxTrinkets");
-
-        private static string T(string token) => LocalizationManager.Instance.TryTranslate(token);
 
         private static void RightClick(ItemDrop.ItemData item) =>
             AccessTools.Method(typeof(InventoryGui), "OnRightClickItem")

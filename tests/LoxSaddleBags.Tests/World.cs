@@ -1,4 +1,5 @@
 using System;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -51,6 +52,16 @@ namespace LoxSaddleBags.Tests
                 lox.Tame();
             return lox;
         }
+
+        /// <summary>A tamed lox with the saddle item used on it by the local player.</summary>
+        protected static Tameable SaddledLox(string saddle, Vector3 position)
+        {
+            Tameable lox = Lox(position);
+            Assert.True(lox.UseItem(LocalPlayer, Give(saddle)));
+            return lox;
+        }
+
+        protected static string T(string token) => LocalizationManager.Instance.TryTranslate(token);
 
         protected static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 

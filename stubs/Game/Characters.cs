@@ -350,7 +350,6 @@ public class BaseAI : MonoBehaviour
 
     public virtual void OnDamaged(float damage, Character attacker) { }
 
-    public bool IsAlerted() => m_alerted;
     protected void SetAlerted(bool alert) => m_alerted = alert;
     private void SetTargetInfo(ZDOID targetID) => m_targetID = targetID;
 

@@ -124,18 +124,15 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;

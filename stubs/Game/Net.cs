@@ -65,7 +65,6 @@ public class ZDO
     public void SetPosition(Vector3 position) => m_position = position;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 

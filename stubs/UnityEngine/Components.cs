@@ -220,7 +220,6 @@ namespace UnityEngine
     {
         private bool m_loop = true;
         private bool m_playOnAwake = true;
-        private bool m_playing = true;
         private ParticleSystemSimulationSpace m_simulationSpace;
         private ParticleSystemStopAction m_stopAction;
         private MinMaxGradient m_startColor = new MinMaxGradient(Color.white);
@@ -234,9 +233,8 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public bool isPlaying => m_playing;
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => m_playing = false;
+        /// <summary>Nothing plays in the stand-in.</summary>
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
 
         public struct MinMaxGradient
         {

@@ -16,7 +16,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, E = 101, Z = 122 }
+    public enum KeyCode { None = 0, Z = 122 }
 
     public static class Input
     {

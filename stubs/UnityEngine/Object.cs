@@ -193,7 +193,6 @@ namespace UnityEngine
         private bool m_enabled = true;
 
         public bool enabled { get => m_enabled; set => m_enabled = value; }
-        public bool isActiveAndEnabled => m_enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

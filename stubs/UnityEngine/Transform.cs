@@ -18,8 +18,6 @@ namespace UnityEngine
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
 
         public Vector3 position
         {
@@ -82,8 +80,6 @@ namespace UnityEngine
             m_parent = p;
             p?.m_children.Add(this);
         }
-
-        public Transform GetChild(int index) => m_children[index];
 
         /// <summary>Finds a child by name, or by a path of names joined with '/'.</summary>
         public Transform Find(string path)

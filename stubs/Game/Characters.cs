@@ -297,9 +297,6 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 50f;
     protected Character m_character;
     protected ZNetView m_nview;
-    private bool m_alerted;
-    private ZDOID m_targetID;
-    private Vector3 m_patrolPoint;
 
     protected virtual void Awake()
     {
@@ -350,11 +347,12 @@ public class BaseAI : MonoBehaviour
 
     public virtual void OnDamaged(float damage, Character attacker) { }
 
-    protected void SetAlerted(bool alert) => m_alerted = alert;
-    private void SetTargetInfo(ZDOID targetID) => m_targetID = targetID;
+    /// <summary>The stand-in's AI neither alerts others nor shares its target, nor patrols.</summary>
+    private void SetAlerted(bool alert) { }
+    private void SetTargetInfo(ZDOID targetID) { }
 
-    public void SetPatrolPoint() => m_patrolPoint = transform.position;
-    public void ResetPatrolPoint() => m_patrolPoint = transform.position;
+    public void SetPatrolPoint() { }
+    public void ResetPatrolPoint() { }
 }
 
 public class MonsterAI : BaseAI
@@ -394,10 +392,8 @@ public class MonsterAI : BaseAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDamaged(float damage, Character attacker)
     {
-        if (attacker == null)
-            return;
-        m_targetCreature = attacker;
-        SetAlerted(true);
+        if (attacker != null)
+            m_targetCreature = attacker;
     }
 
     /// <summary>Eats a dropped item in reach when its prefab is one of the consume items.</summary>

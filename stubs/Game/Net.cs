@@ -142,7 +142,6 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private const long LocalUID = 1L;
-    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     private void Awake()
     {
@@ -153,7 +152,8 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => LocalUID;
     public bool IsServer() => true;
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+    /// <summary>No other peer is connected.</summary>
+    public ZNetPeer GetPeer(long uid) => null;
     public ZNetPeer GetServerPeer() => null;
 }
 

@@ -93,6 +93,12 @@ namespace LoxSaddleBags
                 // Other belled Loxes are leaders themselves and are never pulled into this herd.
                 if (LoxBellSaddle.HasBellSaddle(tameable)) continue;
 
+                // A Lox that already follows another leader's marker stays in that herd, so two
+                // leaders in reach of it do not take it from each other on every pass.
+                MonsterAI follower = character.GetComponent<MonsterAI>();
+                GameObject current = follower != null ? follower.GetFollowTarget() : null;
+                if (current != null && current.name.StartsWith("LoxBellFollowTarget_") && !_followTargets.ContainsValue(current)) continue;
+
                 float distance = Vector3.Distance(transform.position, character.transform.position);
                 if (distance > FollowRadius) continue;
 

@@ -65,6 +65,20 @@ namespace LoxSaddleBags.Tests
         }
 
         [Fact]
+        public void ALoxWithinReachOfTwoBelledOnesStaysInTheFirstHerd()
+        {
+            SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, 100f));
+            MonsterAI shared = Lox(new Vector3(15f, 0f, 100f)).GetComponent<MonsterAI>();
+            Frames(10);
+            GameObject slot = shared.GetFollowTarget();
+            SaddledLox("LoxBellSaddle", new Vector3(30f, 0f, 100f));
+            Frames(80);
+
+            Assert.NotNull(slot);
+            Assert.Equal(slot, shared.GetFollowTarget());
+        }
+
+        [Fact]
         public void AHerdLoxRefusesCommandsWhileAFreeOneFollowsThePlayer()
         {
             SaddledLox("LoxBellSaddle", new Vector3(0f, 0f, 100f));

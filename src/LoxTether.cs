@@ -369,7 +369,8 @@ namespace LoxSaddleBags
     {
         /// <summary>
         /// The tether lives in the ZDO, but the controller is a runtime component, so it is added
-        /// again when a tethered lox loads.
+        /// to every lox when it loads; it idles until the ZDO says the lox is tethered, which
+        /// another player's rope may write later.
         /// </summary>
         private static void Postfix(Tameable __instance)
         {
@@ -379,9 +380,6 @@ namespace LoxSaddleBags
             ZNetView nview = __instance.GetComponent<ZNetView>();
 
             if (nview == null || !nview.IsValid())
-                return;
-
-            if (!LoxTether.IsTethered(nview))
                 return;
 
             LoxTether.EnsureController(__instance.gameObject);

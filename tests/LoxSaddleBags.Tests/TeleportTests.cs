@@ -82,7 +82,7 @@ namespace LoxSaddleBags.Tests
             AssertStaffRefused("$loxsaddle_msg_teleport_multiple_lox", a, b);
 
             Zdo(b).Set("LoxTrinketSlot1", "");
-            Zdo(a).Set("LoxTethered", true);
+            LoxTether.SetTethered(a.GetComponent<ZNetView>(), a.transform.position, LoxTether.DefaultLength);
             AssertStaffRefused("$loxsaddle_msg_teleport_tethered", a);
         }
 

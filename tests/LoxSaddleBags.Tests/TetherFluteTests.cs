@@ -77,6 +77,14 @@ namespace LoxSaddleBags.Tests
             Frames(5);
             Assert.False(line.enabled);
             Assert.Equal(velocity, body.velocity);
+
+            // Another player's rope only writes the lox's ZDO; the owner that had it loaded pulls.
+            Tameable loaded = Lox(new Vector3(0f, 0f, 20f));
+            Frames();
+            Zdo(loaded).Set("LoxTethered", true);
+            Zdo(loaded).Set("LoxTetherLength", 14f);
+            Frames(10);
+            Assert.InRange(FlatDistance(loaded), 14f, 15.5f);
         }
 
         [Fact]

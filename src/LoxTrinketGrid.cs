@@ -294,8 +294,15 @@ namespace LoxSaddleBags
             {
                 RectTransform rect = _panel.GetComponent<RectTransform>();
                 // The layout can differ between openings, so the position is worked out again each
-                // time; Create only places the panel on its first call.
+                // time and handed to the animator as the shown position; Create only places the
+                // panel on its first call. A hide still running has the panel under the animator,
+                // so it goes back under its parent first.
+                _panel.transform.SetParent(parent, false);
                 PositionNextToPlayerInventory(rect, parent);
+                if (_animator != null)
+                {
+                    _animator.Initialize(_panel, rect, rect.anchoredPosition);
+                }
             }
 
 

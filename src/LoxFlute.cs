@@ -167,6 +167,7 @@ namespace LoxSaddleBags
 
             _activeUseVisual = UnityEngine.Object.Instantiate(Plugin.FluteModel, hand, false);
             _activeUseVisual.name = "LoxFlute_UseVisual";
+            GameObject visual = _activeUseVisual;
 
             // Hand calibration for the vanilla Joint_RHnd attach.
             _activeUseVisual.transform.localPosition = new Vector3(0.0005f, 0.0015f, 0.0014f);
@@ -195,9 +196,9 @@ namespace LoxSaddleBags
 
             yield return new WaitForSeconds(1.5f);
 
-            // An earlier routine may reach this point after a newer use has replaced the model; it
-            // then destroys the newer one.
-            if (_activeUseVisual != null)
+            // An earlier routine that reaches this point after a newer use has replaced the model
+            // leaves the newer one to its own routine.
+            if (_activeUseVisual != null && _activeUseVisual == visual)
             {
                 UnityEngine.Object.Destroy(_activeUseVisual);
                 _activeUseVisual = null;

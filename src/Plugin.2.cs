@@ -68,7 +68,7 @@ namespace LoxSaddleBags
 			}
 		}
 		[HarmonyPatch(typeof(Tameable), "SetSaddle")]
-		public static class TestModelPatch
+		public static class SaddleModelPatch
 		{
 			/// <summary>
 			/// The same postfix handles both directions: false restores the vanilla saddle
@@ -131,7 +131,7 @@ namespace LoxSaddleBags
 				if (!loxSaddle && !bellSaddle)
 					return;
 
-				bool Enchanted =
+				bool enchanted =
 					nview.GetZDO().GetBool("EnchantedLoxSaddleBags", false);
 
 				GameObject prefabToSpawn;
@@ -144,7 +144,7 @@ namespace LoxSaddleBags
 				}
 				else
 				{
-					prefabToSpawn = Enchanted
+					prefabToSpawn = enchanted
 						? Plugin.EnchantedSaddleModel
 						: Plugin.SaddleModel;
 				}
@@ -155,19 +155,19 @@ namespace LoxSaddleBags
 					return;
 				}
 
-				Transform saddle2 =
+				Transform vanillaSaddle =
 					__instance.GetComponentsInChildren<Transform>(true)
 					.FirstOrDefault(x => x.name == "Sadel");
 				Debug.Log(
-					$"SADDLE FOUND: {saddle2 != null}"
+					$"SADDLE FOUND: {vanillaSaddle != null}"
 				);
 
 
-				if (saddle2 != null)
+				if (vanillaSaddle != null)
 				{
-					if (saddle2 != null)
+					if (vanillaSaddle != null)
 					{
-						Renderer[] hiddenRenderers = saddle2.GetComponentsInChildren<Renderer>(true);
+						Renderer[] hiddenRenderers = vanillaSaddle.GetComponentsInChildren<Renderer>(true);
 
 						foreach (Renderer r in hiddenRenderers)
 						{
@@ -178,7 +178,7 @@ namespace LoxSaddleBags
 					}
 
 					Renderer[] renderers =
-						saddle2.GetComponentsInChildren<Renderer>(true);
+						vanillaSaddle.GetComponentsInChildren<Renderer>(true);
 
 					foreach (Renderer r in renderers)
 					{
@@ -186,7 +186,7 @@ namespace LoxSaddleBags
 					}
 
 					SkinnedMeshRenderer[] smrs =
-						saddle2.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+						vanillaSaddle.GetComponentsInChildren<SkinnedMeshRenderer>(true);
 
 					foreach (SkinnedMeshRenderer smr in smrs)
 					{
@@ -370,12 +370,12 @@ namespace LoxSaddleBags
 				if (__instance == null)
 					return true;
 
-				Tameable tm = __instance.GetTameable();
-				if (tm == null)
+				Tameable tameable = __instance.GetTameable();
+				if (tameable == null)
 					return true;
 
 				Container container =
-					tm.GetComponent<Container>();
+					tameable.GetComponent<Container>();
 
 				int itemCount = 0;
 
@@ -387,7 +387,7 @@ namespace LoxSaddleBags
 				}
 
 				bool hasTrinkets =
-					LoxTrinketGrid.HasAnyEquippedTrinket(tm);
+					LoxTrinketGrid.HasAnyEquippedTrinket(tameable);
 
 				// For example, one item in the bags or one equipped charm with empty bags both
 				// give false here and the saddle stays on.
@@ -904,21 +904,20 @@ namespace LoxSaddleBags
 			{
 				TeleportStaffSound =
 				Bundle.LoadAsset<AudioClip>("assets/loxbundle/teleportstaffsound.wav");
-				foreach (var a in Bundle.GetAllAssetNames())
+				foreach (var assetName in Bundle.GetAllAssetNames())
 				{
-					Debug.Log("ASSET: " + a);
+					Debug.Log("ASSET: " + assetName);
 				}
 				GameObject saddlePrefab =
 				Bundle.LoadAsset<GameObject>("assets/loxbundle/loxsaddlebagsmodel.prefab");
 				Plugin.SaddleModel = saddlePrefab;
 
-				GameObject enchantedSaddlePrefab =
+				Plugin.EnchantedSaddleModel =
 				Bundle.LoadAsset<GameObject>("assets/loxbundle/enchantedsaddlemodel.prefab");
-				Plugin.EnchantedSaddleModel = enchantedSaddlePrefab;
 
-				foreach (var a in Bundle.GetAllAssetNames())
+				foreach (var assetName in Bundle.GetAllAssetNames())
 				{
-					Debug.Log("ASSET: " + a);
+					Debug.Log("ASSET: " + assetName);
 				}
 
 				if (saddlePrefab != null)
@@ -1016,7 +1015,7 @@ namespace LoxSaddleBags
 					.ToArray();
 	
 
-				string[] soundPaths = Bundle
+				string[] bellSoundPaths = Bundle
 	.GetAllAssetNames()
 	.Where(path =>
 		path.Contains("chimes") &&
@@ -1029,12 +1028,12 @@ namespace LoxSaddleBags
 	.OrderBy(path => path)
 	.ToArray();
 
-				foreach (string path in soundPaths)
+				foreach (string path in bellSoundPaths)
 				{
 					Debug.Log("BELL SOUND PATH FOUND: " + path);
 				}
 
-				BellSaddleSounds = soundPaths
+				BellSaddleSounds = bellSoundPaths
 					.Select(path => Bundle.LoadAsset<AudioClip>(path))
 					.Where(clip => clip != null)
 					.ToArray();
@@ -1410,7 +1409,7 @@ namespace LoxSaddleBags
 			switch (prefabName)
 			{
 				case "LoxTrinketOceanItem":
-					return Quaternion.Euler(270f, 00f, 0f);
+					return Quaternion.Euler(270f, 0f, 0f);
 
 				case "LoxTrinketMistlandsItem":
 					return Quaternion.Euler(270f, 0f, 0f);

@@ -18,9 +18,7 @@ namespace LoxSaddleBags
             if (player == null) return;
 
             // Check if player is riding an enchanted Lox
-            bool isRidingEnchantedLox = IsRidingEnchantedLox(player);
-
-            if (isRidingEnchantedLox)
+            if (IsRidingEnchantedLox(player))
             {
                 // The pre-ride value is captured only on the first riding frame, so our own forced
                 // true is never saved as the value to restore.

@@ -556,7 +556,6 @@ namespace LoxSaddleBags
         {
             if (_panel == null)
                 return;
-            //Added animation
             if (_animator != null)
             {
                 _animator.PlayShow();
@@ -572,7 +571,6 @@ namespace LoxSaddleBags
 
             if (_panel == null)
                 return;
-            //Added animation
 
             if (_animator != null)
             {
@@ -1114,10 +1112,10 @@ namespace LoxSaddleBags
             }
             // The hide slide only runs when this component sits on a RectTransform; otherwise the
             // panel is switched off at once with no animation.
-            RectTransform originalParentRect =
+            RectTransform animatorRect =
                 transform as RectTransform;
 
-            if (originalParentRect == null)
+            if (animatorRect == null)
             {
                 _panel.SetActive(false);
                 return;

@@ -31,23 +31,23 @@ namespace LoxSaddleBags {
             if (hasLoxBell) {
                 prefabName = "LoxBellSaddle";
             } else {
-                prefabName = hasEnchanted ? "EnchantedLoxSaddleBags" : "LoxSaddleBags"; ;
+                prefabName = hasEnchanted ? "EnchantedLoxSaddleBags" : "LoxSaddleBags";
             }
             GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
             if (prefab == null) {
                 return true;
             }
 
-            Rigidbody component = UnityEngine.Object.Instantiate(prefab, __instance.transform.TransformPoint(__instance.m_dropSaddleOffset), Quaternion.identity).GetComponent<Rigidbody>();
-            if ((bool)component) {
-                Vector3 vector = Vector3.up;
+            Rigidbody rigidbody = UnityEngine.Object.Instantiate(prefab, __instance.transform.TransformPoint(__instance.m_dropSaddleOffset), Quaternion.identity).GetComponent<Rigidbody>();
+            if (rigidbody) {
+                Vector3 forceDirection = Vector3.up;
                 // A near-zero direction is not normalized, and the item then flies straight up.
                 if (flyDirection.magnitude > 0.1f) {
                     flyDirection.y = 0f;
                     flyDirection.Normalize();
-                    vector += flyDirection;
+                    forceDirection += flyDirection;
                 }
-                component.AddForce(vector * __instance.m_dropItemVel, ForceMode.VelocityChange);
+                rigidbody.AddForce(forceDirection * __instance.m_dropItemVel, ForceMode.VelocityChange);
             }
 
             // Flags are cleared only after a custom item was spawned. Returning false skips the

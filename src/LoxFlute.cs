@@ -212,12 +212,10 @@ namespace LoxSaddleBags
 
             // The humanoid's own right-hand joint is tried first; the name search below is the
             // fallback, and the first match in hierarchy order wins.
-            if (RightHandField?.GetValue(player) is Transform tr && tr != null)
-                return tr;
+            if (RightHandField?.GetValue(player) is Transform rightHand && rightHand != null)
+                return rightHand;
 
-            Transform[] all = player.GetComponentsInChildren<Transform>(true);
-
-            foreach (Transform t in all)
+            foreach (Transform t in player.GetComponentsInChildren<Transform>(true))
             {
                 string name = t.name.ToLowerInvariant();
 
@@ -254,9 +252,7 @@ namespace LoxSaddleBags
                 if (character.IsDead())
                     continue;
 
-                float distance = Vector3.Distance(playerPos, character.transform.position);
-
-                if (distance > SummonRadius)
+                if (Vector3.Distance(playerPos, character.transform.position) > SummonRadius)
                     continue;
 
                 Tameable tame = character.GetComponent<Tameable>();
@@ -317,8 +313,7 @@ namespace LoxSaddleBags
             if (player == null)
                 return false;
 
-            ItemDrop.ItemData weapon = player.GetCurrentWeapon();
-            return IsFlute(weapon);
+            return IsFlute(player.GetCurrentWeapon());
         }
 
         private static void PlayFluteSound(Player player)

@@ -166,7 +166,7 @@ namespace LoxSaddleBags
         private static Vector3 GetOriginalMeshCenter(Transform attachment)
         {
             var bestCenter = Vector3.zero;
-            float largestLocalArea = 0f;
+            float bestScore = 0f;
             foreach (var source in attachment.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (source.sharedMesh == null) continue;
@@ -175,9 +175,9 @@ namespace LoxSaddleBags
                 // example, a 0.2 cube scores 0.12 and a 0.5 by 0.05 by 0.05 rod scores 0.255, so
                 // the rod wins. With no mesh, the center stays zero.
                 var localSize = attachment.InverseTransformVector(source.transform.TransformVector(bounds.size));
-                float localArea = localSize.sqrMagnitude;
-                if (localArea <= largestLocalArea) continue;
-                largestLocalArea = localArea;
+                float score = localSize.sqrMagnitude;
+                if (score <= bestScore) continue;
+                bestScore = score;
                 bestCenter = attachment.InverseTransformPoint(source.transform.TransformPoint(bounds.center));
             }
             return bestCenter;
@@ -233,8 +233,8 @@ namespace LoxSaddleBags
                 float matchScale = staffVisualDiameter > 0.0001f ? Mathf.Clamp(VisualSize / staffVisualDiameter, 0.4f, 1.6f) : 1f;
                 float fxScale = matchScale * DeadRaiserVfxScale;
 
-                var bomb = visual.GetComponent<MeshFilter>();
-                var bombLocalCenter = bomb != null && bomb.sharedMesh != null ? bomb.sharedMesh.bounds.center : Vector3.zero;
+                var bombFilter = visual.GetComponent<MeshFilter>();
+                var bombLocalCenter = bombFilter != null && bombFilter.sharedMesh != null ? bombFilter.sharedMesh.bounds.center : Vector3.zero;
                 // The guard at the top of this method looks for this name.
                 fx = new GameObject("LoxDeadRaiserVFX");
                 // The rig is built inactive so nothing plays while it is still being stripped and
@@ -393,8 +393,7 @@ namespace LoxSaddleBags
                 else if (material.HasProperty("_Color")) baseColor = material.GetColor("_Color");
                 else if (material.HasProperty("_BaseColor")) baseColor = material.GetColor("_BaseColor");
             }
-            var main = particles.main;
-            var gradient = main.startColor;
+            var gradient = particles.main.startColor;
             var colorOverLifetime = particles.colorOverLifetime;
             bool sawWarm = false;
             bool sawPurple = false;

@@ -264,10 +264,10 @@ namespace LoxSaddleBags
             int segments = 16;
             _line.positionCount = segments;
 
-            float slackDistance = Vector3.Distance(start, end);
+            float span = Vector3.Distance(start, end);
             // Sag is 8% of the span, kept between 0.15 and 0.75. At the 14 m default it is 1.12,
             // clamped to 0.75; a span under about 1.9 m uses 0.15.
-            float sag = Mathf.Clamp(slackDistance * 0.08f, 0.15f, 0.75f);
+            float sag = Mathf.Clamp(span * 0.08f, 0.15f, 0.75f);
 
             for (int i = 0; i < segments; i++)
             {
@@ -278,8 +278,7 @@ namespace LoxSaddleBags
                 Vector3 point = Vector3.Lerp(start, end, t);
 
                 // Fake rope slack with parabolic sag.
-                float parabola = Mathf.Sin(t * Mathf.PI) * sag;
-                point.y -= parabola;
+                point.y -= Mathf.Sin(t * Mathf.PI) * sag;
 
                 _line.SetPosition(i, point);
             }

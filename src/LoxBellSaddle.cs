@@ -53,9 +53,7 @@ namespace LoxSaddleBags
         {
             if (character == null) return false;
 
-            Tameable tameable = character.GetComponent<Tameable>();
-
-            return HasBellSaddle(tameable);
+            return HasBellSaddle(character.GetComponent<Tameable>());
         }
 
         public static bool IsRepelledEnemy(Character character)
@@ -88,15 +86,15 @@ namespace LoxSaddleBags
             if (character == null) return false;
             if (!character.name.StartsWith("Lox")) return false;
 
-            Tameable lox = character.GetComponent<Tameable>();
+            Tameable tameable = character.GetComponent<Tameable>();
 
-            if (lox == null || !lox.IsTamed())
+            if (tameable == null || !tameable.IsTamed())
             {
                 return false;
             }
 
             // Ten konkretny Lox jest leaderem i ma dzwoneczek
-            if (HasBellSaddle(lox))
+            if (HasBellSaddle(tameable))
             {
                 return true;
             }
